@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Collections;
 using System.ComponentModel;
 using System.Drawing;
+using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using BelsaRia.SqlExpressProfiler.Logic;
 using BrightIdeasSoftware;
@@ -69,6 +72,8 @@ namespace BelsaRia.SqlExpressProfiler.Controls
 			detailsTextBox.Document.ReadOnly = true;
 			// Picks the editor's SQL highlighting by name.
 			detailsTextBox.SetHighlighting("SQL");
+			queryListView.CanExpandGetter = node => ((IQueryTreeNode)node).HasChildren;
+			queryListView.ChildrenGetter = node => Children((IQueryTreeNode)node);
 		}
 
 		/// <summary>
@@ -509,23 +514,111 @@ namespace BelsaRia.SqlExpressProfiler.Controls
 		public Trace Trace
 		{
 			get { return _trace; }
-
+			set
+			{
+				_trace = value;
+				_trace.QueryTree.Changed += QueryTree_Changed;
+			}
 		}
 
 		private ServerNode SelectedServer { get; set; }
 
 		private ProcessNode SelectedProcess { get; set; }
 
+		/// <summary>
+		/// Raised on the trace's thread. Only the change that finds both queues empty asks the UI
+		/// thread to apply them, so a burst of rows costs one call.
+		/// </summary>
+		private void QueryTree_Changed(object sender, QueryTreeChangedEventArgs e)
+		{
+			lock (_nodesToAdd)
+			{
+				bool applyPending = _nodesToAdd.Count + _nodesToRefresh.Count > 0;
+				List<object> nodes = e.ChangedType == QueryTreeChangedType.NodeAdded ? _nodesToAdd : _nodesToRefresh;
+				if (!nodes.Contains(e.QueryTreeNode))
+					nodes.Add(e.QueryTreeNode);
+				if (!applyPending)
+					BeginInvoke(new MethodInvoker(ApplyChanges));
+			}
+		}
+
+		private void ApplyChanges()
+		{
+			object[] added, refreshed;
+			lock (_nodesToAdd)
+			{
+				added = _nodesToAdd.ToArray();
+				refreshed = _nodesToRefresh.ToArray();
+				_nodesToAdd.Clear();
+				_nodesToRefresh.Clear();
+			}
+			// Row changes may move the selection, which must not reload the lists below.
+			_refreshingNode = true;
+			foreach (object node in added)
+			{
+				if (node is ServerNode)
+					serverListView.AddObject(node);
+				else if (node is ProcessNode && ((ProcessNode)node).ParentServer == SelectedServer)
+					processDataListView.AddObject(node);
+				else if (node is ConnectionNode && ((ConnectionNode)node).ParentProcess == SelectedProcess)
+					queryListView.AddObject(node);
+			}
+			foreach (object node in refreshed)
+			{
+				serverListView.RefreshObject(node);
+				processDataListView.RefreshObject(node);
+				queryListView.RefreshObject(node);
+				if (node is ProcessNode && ((ProcessNode)node).ParentServer == SelectedServer)
+					UpdateProcessInfo((ProcessNode)node);
+			}
+			_refreshingNode = false;
+		}
+
+		/// <summary>
+		/// WMI may answer slowly, so the details are read on a pool thread.
+		/// </summary>
+		private void UpdateProcessInfo(ProcessNode process)
+		{
+			ThreadPool.QueueUserWorkItem(state =>
+			{
+				process.UpdateProcessInfo();
+				BeginInvoke(new MethodInvoker(() => processDataListView.RefreshObject(process)));
+			});
+		}
+
+		/// <summary>
+		/// The trace's thread adds children while the views read them, so they are copied under
+		/// the tree's lock.
+		/// </summary>
+		private IEnumerable Children(IQueryTreeNode node)
+		{
+			lock (_trace.QueryTree)
+				return node == null ? new List<object>() : node.Children.Cast<object>().ToList();
+		}
+
 		private void queryListView_SelectedIndexChanged(object sender, EventArgs e)
 		{
+			object node = queryListView.SelectedObject;
+			detailsTextBox.Text = node is QueryNode ? ((QueryNode)node).Name : node is QueryInstanceNode ? ((QueryInstanceNode)node).Name : "";
 		}
 
 		private void serverListView_SelectedIndexChanged(object sender, EventArgs e)
 		{
+			if (_refreshingNode)
+				return;
+			SelectedServer = (ServerNode)serverListView.SelectedObject;
+			IEnumerable processes = Children(SelectedServer);
+			processDataListView.SetObjects(processes);
+			foreach (ProcessNode process in processes)
+				UpdateProcessInfo(process);
 		}
 
 		private void processDataListView_SelectedIndexChanged(object sender, EventArgs e)
 		{
+			if (_refreshingNode)
+				return;
+			SelectedProcess = (ProcessNode)processDataListView.SelectedObject;
+			queryListView.Roots = Children(SelectedProcess);
 		}
 	}
 }

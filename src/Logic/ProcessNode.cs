@@ -106,17 +106,18 @@ namespace BelsaRia.SqlExpressProfiler.Logic
 							KernelModeTime = new TimeSpan(Convert.ToInt64(wmiObject["KernelModeTime"]));
 							OtherIO = Convert.ToInt64(wmiObject["OtherTransferCount"]).ToFileSize();
 							PageFaults = Convert.ToInt32(wmiObject["PageFaults"]);
-							PageFileUsage = Convert.ToInt32(wmiObject["PageFileUsage"]).ToFileSize();
+							// WMI reports the page file usage in kilobytes.
+							PageFileUsage = (Convert.ToInt64(wmiObject["PageFileUsage"]) * 1024).ToFileSize();
 							VirtualMemory = Convert.ToInt64(wmiObject["VirtualSize"]).ToFileSize();
 							ReadIO = Convert.ToInt64(wmiObject["ReadTransferCount"]).ToFileSize();
 							ThreadCount = Convert.ToInt32(wmiObject["ThreadCount"]);
 							UserModeTime = new TimeSpan(Convert.ToInt64(wmiObject["UserModeTime"]));
 							WriteIO = Convert.ToInt64(wmiObject["WriteTransferCount"]).ToFileSize();
-							// GetOwner fills both slots with domain and user; if either stays
-							// null, the format leaves that side empty.
+							// GetOwner fills the user, then the domain; if either stays null,
+							// the format leaves that side empty.
 							var ownerInfo = new object[2];
 							wmiObject.InvokeMethod("GetOwner", ownerInfo);
-							UserName = string.Format("{0}\\{1}", ownerInfo);
+							UserName = string.Format("{1}\\{0}", ownerInfo);
 
 							// IIS worker processes all share one caption, so the application pool
 							// from the -ap argument is appended to tell them apart.

@@ -32,9 +32,8 @@ namespace BelsaRia.SqlExpressProfiler.Logic
 
 		public void CompleteWith(DataRow completedTraceRow)
 		{
-			// The duration is read as ticks; the int conversion throws if the value is above
-			// Int32.MaxValue.
-			ExecutionTime = new TimeSpan(Convert.ToInt32(completedTraceRow[TraceField.Duration.ToString()]));
+			// SQL Server reports the duration in microseconds as a bigint; a tick is 0.1 microseconds.
+			ExecutionTime = new TimeSpan(Convert.ToInt64(completedTraceRow[TraceField.Duration.ToString()]) * 10);
 			Reads = Convert.ToInt32(completedTraceRow[TraceField.Reads.ToString()]);
 			Writes = Convert.ToInt32(completedTraceRow[TraceField.Writes.ToString()]);
 			CPU = Convert.ToInt32(completedTraceRow[TraceField.CPU.ToString()]);
