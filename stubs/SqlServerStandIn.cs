@@ -80,18 +80,15 @@ namespace Stubs
 					new Thread(() => Serve(client)) { IsBackground = true }.Start();
 				}
 			}
-			catch (SocketException)
+			catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
 			{
 				// The listener was stopped.
-			}
-			catch (ObjectDisposedException)
-			{
 			}
 		}
 
 		private void Serve(TcpClient client)
 		{
-			var session = new Session { Client = client, Stream = client.GetStream(), Spid = Interlocked.Increment(ref _nextSpid) };
+			var session = new Session { Stream = client.GetStream(), Spid = Interlocked.Increment(ref _nextSpid) };
 			try
 			{
 				byte type;
@@ -100,29 +97,36 @@ namespace Stubs
 				{
 					var reader = new BinaryReader(new MemoryStream(message), Encoding.Unicode);
 					var output = new TokenWriter();
-					if (type == 0x12)
-						output.PreLoginResponse();
-					else if (type == 0x10)
-						Login(session, reader, output);
-					else if (type == 0x01)
+					try
 					{
-						SkipAllHeaders(reader);
-						var work = new Work();
-						lock (_traces)
-							Statement(session, Encoding.Unicode.GetString(reader.ReadBytes(message.Length)), new Dictionary<string, object>(), output, work);
-						output.Done(0xFD, work.Error ? 2 : 0, 0);
+						if (type == 0x12)
+							output.PreLoginResponse();
+						else if (type == 0x10)
+							Login(session, client, reader, output);
+						else if (type == 0x01)
+						{
+							SkipAllHeaders(reader);
+							var work = new Work();
+							lock (_traces)
+								Statement(session, Encoding.Unicode.GetString(reader.ReadBytes(message.Length)), new Dictionary<string, object>(), output, work);
+							output.Done(0xFD, work.Error ? 2 : 0, 0);
+						}
+						else if (type == 0x03)
+							Rpc(session, reader, output);
+						else
+							output.Done(0xFD, 0x20, 0);
 					}
-					else if (type == 0x03)
-						Rpc(session, reader, output);
-					else
-						output.Done(0xFD, 0x20, 0);
+					catch (Exception ex) when (!(ex is IOException))
+					{
+						// A request the stand-in cannot read fails alone, as a server error.
+						output = new TokenWriter();
+						output.Error(50000, ex.Message);
+						output.Done(0xFD, 2, 0);
+					}
 					output.Send(session.Stream, session.Spid);
 				}
 			}
-			catch (IOException)
-			{
-			}
-			catch (ObjectDisposedException)
+			catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
 			{
 			}
 			finally
@@ -164,11 +168,11 @@ namespace Stubs
 		/// <summary>
 		/// Any login is accepted; its user name and client process id are kept for the trace.
 		/// </summary>
-		private static void Login(Session session, BinaryReader reader, TokenWriter output)
+		private static void Login(Session session, TcpClient client, BinaryReader reader, TokenWriter output)
 		{
 			byte[] login = ((MemoryStream)reader.BaseStream).ToArray();
 			uint tdsVersion = BitConverter.ToUInt32(login, 4);
-			session.ClientProcessId = PeerProcessId(session.Client) ?? BitConverter.ToInt32(login, 16);
+			session.ClientProcessId = PeerProcessId(client) ?? BitConverter.ToInt32(login, 16);
 			session.LoginName = Encoding.Unicode.GetString(login, BitConverter.ToUInt16(login, 40), BitConverter.ToUInt16(login, 42) * 2);
 			output.LoginAck(tdsVersion);
 			output.Done(0xFD, 0, 0);
@@ -412,7 +416,6 @@ namespace Stubs
 
 		private class Session
 		{
-			public TcpClient Client;
 			public Stream Stream;
 			public int Spid;
 			public int ClientProcessId;
