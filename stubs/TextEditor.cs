@@ -9,9 +9,7 @@ namespace ICSharpCode.TextEditor.Document
 {
 	public enum IndentStyle
 	{
-		None,
-		Auto,
-		Smart
+		None
 	}
 
 	public class DefaultDocument
