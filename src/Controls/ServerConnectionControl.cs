@@ -37,13 +37,14 @@ namespace BelsaRia.SqlExpressProfiler.Controls
 		public bool TestConnection()
 		{
 			string error = null;
-			if (ConnectionString.DataSource.Length == 0)
+			SqlConnectionStringBuilder connectionString = ConnectionString;
+			if (connectionString.DataSource.Length == 0)
 				error = "Enter the name of the server.";
 			else
 			{
 				try
 				{
-					using (var connection = new SqlConnection(ConnectionString.ConnectionString))
+					using (var connection = new SqlConnection(connectionString.ConnectionString))
 						connection.Open();
 				}
 				catch (SqlException ex)

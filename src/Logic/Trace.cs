@@ -117,12 +117,13 @@ namespace BelsaRia.SqlExpressProfiler.Logic
 						command.Parameters.AddWithValue("@lastSequence", _lastSequence);
 						new SqlDataAdapter(command).Fill(rows);
 					}
+					string serverName = ServerName;
 					lock (QueryTree)
 					{
 						foreach (DataRow row in rows.Rows)
 						{
 							_lastSequence = Convert.ToInt64(row[TraceField.EventSequence.ToString()]);
-							QueryTree.ImportRow(ServerName, row);
+							QueryTree.ImportRow(serverName, row);
 						}
 					}
 				}
