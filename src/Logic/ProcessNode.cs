@@ -88,14 +88,14 @@ namespace BelsaRia.SqlExpressProfiler.Logic
 
 				// Named after the server, so the process is looked up on the database host rather
 				// than the local machine.
-				var mess = new ManagementScope("\\\\" + ParentServer.Name + "\\root\\cimv2");
-				mess.Connect();
+				var scope = new ManagementScope("\\\\" + ParentServer.Name + "\\root\\cimv2");
+				scope.Connect();
 
-				var ob = new ObjectQuery("select * from win32_process where ProcessId = " + processId);
+				var objectQuery = new ObjectQuery("select * from win32_process where ProcessId = " + processId);
 
-				using (var query = new ManagementObjectSearcher(mess, ob))
+				using (var searcher = new ManagementObjectSearcher(scope, objectQuery))
 				{
-					using (ManagementObjectCollection processList = query.Get())
+					using (ManagementObjectCollection processList = searcher.Get())
 					{
 						foreach (ManagementObject wmiObject in processList)
 						{
