@@ -55,9 +55,8 @@ namespace BelsaRia.SqlExpressProfiler.Logic
 		{
 			int eventClass = Convert.ToInt32(traceRow[TraceField.EventClass.ToString()]);
 
-			// Event class 11 starts an execution; any other class completes the oldest pending
-			// one.
-			if (eventClass == 11)
+			// RPC:Starting starts an execution; any other class completes the oldest pending one.
+			if (eventClass == Trace.RpcStarting)
 			{
 				var detectedStartTime = Convert.ToDateTime(traceRow[TraceField.StartTime.ToString()]);
 

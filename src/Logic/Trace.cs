@@ -14,8 +14,8 @@ namespace BelsaRia.SqlExpressProfiler.Logic
 	/// </summary>
 	public class Trace
 	{
-		private const int RpcCompleted = 10;
-		private const int RpcStarting = 11;
+		public const int RpcCompleted = 10;
+		public const int RpcStarting = 11;
 		private readonly SqlConnectionStringBuilder _connectionString;
 		private readonly object _lock = new object();
 		private SqlConnection _connection;
