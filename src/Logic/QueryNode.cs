@@ -58,9 +58,7 @@ namespace BelsaRia.SqlExpressProfiler.Logic
 			// RPC:Starting starts an execution; any other class completes the oldest pending one.
 			if (eventClass == Trace.RpcStarting)
 			{
-				var detectedStartTime = Convert.ToDateTime(traceRow[TraceField.StartTime.ToString()]);
-
-				var instance = new QueryInstanceNode() { Name = Name, StartTime = detectedStartTime };
+				var instance = new QueryInstanceNode() { Name = Name, StartTime = Convert.ToDateTime(traceRow[TraceField.StartTime.ToString()]) };
 
 				_instances.Add(instance);
 
